@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using AxBlpCompXLib;
+using BlpCompXLib;
 
 namespace Talrotro.OfficeTools.BChartLib.Example
 {
@@ -30,6 +31,23 @@ namespace Talrotro.OfficeTools.BChartLib.Example
 
             ctrl.Delete();
             destroyed.Wait(5000);
+
+            // The same chart through the COM wrapper, which reports what the control does by itself.
+            var comCtrl = new BlpCompCtrl();
+            var comChart = new BlpChartComComponent { blpCompCtrl = comCtrl, ChartGuid = Guid.NewGuid().ToString() };
+            var signalled = new SemaphoreSlim(0);
+            comChart.chartSignalEvent = (action, guid) => { Console.WriteLine("chartSignalEvent: " + action + " " + guid); signalled.Release(); };
+            if (!comChart.Create(pairs, 5000))
+            {
+                Console.WriteLine("Create failed");
+                return 1;
+            }
+            Console.WriteLine("UserData = " + comChart.GetUserData());
+            Console.WriteLine("Lines = " + comChart.GetProperty("Lines"));
+            comChart.SetProperty("Title", "Monthly");
+            signalled.Wait(5000);
+            comCtrl.Delete();
+            signalled.Wait(5000);
             return 0;
         }
     }

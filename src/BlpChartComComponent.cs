@@ -16,7 +16,19 @@ namespace Talrotro.OfficeTools.BChartLib
     {
         private static readonly Logger LOGGER = LogManager.GetCurrentClassLogger();
         private string ChartMnemonic = null;
-        public BlpCompXLib.BlpCompCtrl blpCompCtrl { get; set; }
+        private BlpCompXLib.BlpCompCtrl _blpCompCtrl;
+        public BlpCompXLib.BlpCompCtrl blpCompCtrl
+        {
+            get { return _blpCompCtrl; }
+            set
+            {
+                _blpCompCtrl = value;
+                _blpCompCtrl.ComponentCreated += blpCompCtrl_ComponentCreated;
+                _blpCompCtrl.PropertiesPulled += blpCompCtrl_PropertiesPulled;
+                _blpCompCtrl.PropertiesPushed += blpCompCtrl_PropertiesPushed;
+                _blpCompCtrl.DeleteComponent += blpCompCtrl_DeleteComponent;
+            }
+        }
 
         private string[] SupportedProperties = new string[]
         {
