@@ -201,7 +201,7 @@ namespace Talrotro.OfficeTools.BChartLib
         }
         private string StringDumpArray(object[] arr)
         {
-            return string.Join("", Array.ConvertAll(arr, o => o != null ? o.ToString(): ""));
+            return string.Join("", Array.ConvertAll(arr ?? new object[0], o => o != null ? o.ToString(): ""));
         }
         public void UpdateState( string[] Properties)
         {
@@ -349,6 +349,7 @@ namespace Talrotro.OfficeTools.BChartLib
             }
             catch(System.Exception ex)
             {
+                LOGGER.ErrorException("Exception has been caught in BlpChartComponent::SetProperty(). Exception details:", ex);
                 if (_tcsPropPushed != null)
                 {
                     _tcsPropPushed.TrySetException(ex);
@@ -364,6 +365,7 @@ namespace Talrotro.OfficeTools.BChartLib
             }
             catch(System.Exception ex)
             {
+                LOGGER.ErrorException("Exception has been caught in BlpChartComponent::SetProperties(). Exception details:", ex);
                 if(_tcsPropPushed != null)
                 {
                     _tcsPropPushed.TrySetException(ex);
@@ -580,15 +582,11 @@ namespace Talrotro.OfficeTools.BChartLib
                     if (_state == ComponentState.New)
                     {
                         _state = ComponentState.Created;
-                        // BeginInvoke on an event with several subscribers throws, and that
-                        // exception is then only logged.
-                        ComponentCreated?.BeginInvoke
+                        Task.Run(() => ComponentCreated?.Invoke
                             (
                                 this,
-                                new BlpChartCallbackArgs { RCode = 0, Error = null, Value = null },
-                                null,
-                                null
-                            );
+                                new BlpChartCallbackArgs { RCode = 0, Error = null, Value = null }
+                            ));
                     }
                     LOGGER.Trace("Received Properties Pulled Event");
                 }
@@ -633,13 +631,11 @@ namespace Talrotro.OfficeTools.BChartLib
         /// </summary>
         void _blpCompCtrl_DeleteComponent(object sender, EventArgs e)
         {
-            ComponentDestroyed?.BeginInvoke
+            Task.Run(() => ComponentDestroyed?.Invoke
                 (
                     this,
-                    new BlpChartCallbackArgs { RCode = 0 },
-                    null,
-                    null
-                );
+                    new BlpChartCallbackArgs { RCode = 0 }
+                ));
         }
     }
 }

@@ -81,10 +81,10 @@ namespace Talrotro.OfficeTools.BChartLib
                 }
                 else if (chartSignalEvent != null)
                 {
-                    // BeginInvoke runs the host callback on a thread-pool thread, so a slow
+                    // Task.Run runs the host callback on a thread-pool thread, so a slow
                     // handler cannot hold up the control's event thread. Handlers must do their
                     // own marshalling back to the UI thread.
-                    chartSignalEvent.BeginInvoke("ChartCreated",ChartGuid,null,null);
+                    Task.Run(() => chartSignalEvent?.Invoke("ChartCreated",ChartGuid));
                 }
             }
             catch (Exception ex)
@@ -110,7 +110,7 @@ namespace Talrotro.OfficeTools.BChartLib
                 else
                 {
                     LOGGER.Info("unsolicited PropertiesPulled Event called");
-                    if (chartSignalEvent != null) chartSignalEvent.BeginInvoke("PropertiesPulled",ChartGuid , null, null);
+                    if (chartSignalEvent != null) Task.Run(() => chartSignalEvent?.Invoke("PropertiesPulled",ChartGuid));
                 }
 
             }
@@ -135,7 +135,7 @@ namespace Talrotro.OfficeTools.BChartLib
                 else
                 {
                     LOGGER.Info("unsolicited PropertiesPushed Event called");
-                    if (chartSignalEvent != null) chartSignalEvent.BeginInvoke("PropertiesPushed",ChartGuid , null, null);
+                    if (chartSignalEvent != null) Task.Run(() => chartSignalEvent?.Invoke("PropertiesPushed",ChartGuid));
                 }
             }
             catch (Exception ex)
@@ -155,7 +155,7 @@ namespace Talrotro.OfficeTools.BChartLib
         private void blpCompCtrl_DeleteComponent()
         {
             DisconnectComponent();
-            if (chartSignalEvent != null) chartSignalEvent.BeginInvoke("ChartDeleted",ChartGuid, null, null);
+            if (chartSignalEvent != null) Task.Run(() => chartSignalEvent?.Invoke("ChartDeleted",ChartGuid));
         }
 
         /// <summary>
@@ -209,6 +209,7 @@ namespace Talrotro.OfficeTools.BChartLib
             }
             catch (Exception ex)
             {
+                LOGGER.ErrorException("Exception has been caught in BlpChartComponent::SetProperties(). Exception details:", ex);
                 if (_tcsPropPushed != null)
                 {
                     _tcsPropPushed.TrySetException(ex);
@@ -223,6 +224,7 @@ namespace Talrotro.OfficeTools.BChartLib
             }
             catch (Exception ex)
             {
+                LOGGER.ErrorException("Exception has been caught in BlpChartComponent::SetProperty(). Exception details:", ex);
                 if (_tcsPropPushed != null)
                 {
                     _tcsPropPushed.TrySetException(ex);
@@ -407,8 +409,8 @@ namespace Talrotro.OfficeTools.BChartLib
                 }
                 else
                 {
-                    // props may be null or not an object array here; the logging helper passes
-                    // that straight to Array.ConvertAll.
+                    // props may be null or not an object array here; the logging helper then
+                    // writes nothing for it.
                     LOGGER.Error("CreateComponentWithProperties timed out waiting for ComponentCreated response. " + StringDumpArray(props as object[]));
                     ret = false;
                 }
@@ -462,7 +464,7 @@ namespace Talrotro.OfficeTools.BChartLib
         /// </summary>
         private string StringDumpArray(object[] arr)
         {
-            return string.Join("", Array.ConvertAll(arr, o => o != null ? o.ToString() : ""));
+            return string.Join("", Array.ConvertAll(arr ?? new object[0], o => o != null ? o.ToString() : ""));
         }
     }
 

@@ -34,15 +34,17 @@ namespace Talrotro.OfficeTools.BChartLib.Tests
         {
             int created = 0;
             var raised = new SemaphoreSlim(0);
-            _chart.ComponentCreated += (s, e) => { Interlocked.Increment(ref created); raised.Release(); };
+            ChartEventHandler handler = (s, e) => { Interlocked.Increment(ref created); raised.Release(); };
+            _chart.ComponentCreated += handler;
+            _chart.ComponentCreated += handler;
 
             Assert.True(_chart.Create(Pairs()));
-            Assert.True(raised.Wait(Wait));
+            Assert.True(raised.Wait(Wait) && raised.Wait(Wait));
             _chart.GetState();
             Assert.False(raised.Wait(300));
             Assert.True(_chart.Create(Pairs()));
-            Assert.True(raised.Wait(Wait));
-            Assert.Equal(2, created);
+            Assert.True(raised.Wait(Wait) && raised.Wait(Wait));
+            Assert.Equal(4, created);
         }
 
         [Fact]
@@ -143,8 +145,9 @@ namespace Talrotro.OfficeTools.BChartLib.Tests
         [Fact]
         public void DeletingTheChartRaisesComponentDestroyed()
         {
-            var destroyed = new ManualResetEventSlim();
-            _chart.ComponentDestroyed += (s, e) => destroyed.Set();
+            var destroyed = new CountdownEvent(2);
+            _chart.ComponentDestroyed += (s, e) => destroyed.Signal();
+            _chart.ComponentDestroyed += (s, e) => destroyed.Signal();
             Assert.True(_chart.CreateSync(Pairs(), Wait));
 
             _ctrl.Delete();

@@ -91,6 +91,7 @@ namespace Talrotro.OfficeTools.BChartLib.Tests
         {
             var signals = new BlockingCollection<Tuple<string, string, int>>();
             _chart.chartSignalEvent = (action, guid) => signals.Add(Tuple.Create(action, guid, _ctrl.IsComponentCreated()));
+            _chart.chartSignalEvent += (action, guid) => { };
 
             _ctrl.CreateComponentWithProperties("BCHART", Pairs());
             Assert.Equal(Tuple.Create("ChartCreated", "guid-1", 1), Next(signals));
