@@ -100,9 +100,9 @@ namespace Talrotro.OfficeTools.BChartLib
         public BlpChartAxComponent(AxBlpCompCtrl blpCompCtrl)
         {
             this._blpCompCtrl = blpCompCtrl;
-            _blpCompCtrl.ComponentCreated += new EventHandler(_blpCompCtrl_ComponentCreated);
-            _blpCompCtrl.PropertiesPulled += new EventHandler(_blpCompCtrl_PropertiesPulled);
-            _blpCompCtrl.PropertiesPushed += new EventHandler(_blpCompCtrl_PropertiesPushed);
+            _blpCompCtrl.ComponentCreated += _blpCompCtrl_ComponentCreated;
+            _blpCompCtrl.PropertiesPulled += _blpCompCtrl_PropertiesPulled;
+            _blpCompCtrl.PropertiesPushed += _blpCompCtrl_PropertiesPushed;
             _blpCompCtrl.DeleteComponent += _blpCompCtrl_DeleteComponent;
         }
 
