@@ -257,7 +257,7 @@ namespace Talrotro.OfficeTools.BChartLib
                 
                 if(task1.IsCompleted)
                 {
-                    var xmlString = task1.Result;
+                    var result = task1.Result;
                     LOGGER.Trace("SetPropertieSync Complete");
                     ret = true;
                 }
@@ -425,8 +425,7 @@ namespace Talrotro.OfficeTools.BChartLib
                 task1.Wait(timeout);
                 if (task1.IsCompleted)
                 {
-                    var xmlString = task1.Result;
-                    LOGGER.Trace("SetPropertySync result cookie: " + xmlString.ToString());
+                    LOGGER.Trace("SetPropertySync result cookie: " + task1.Result);
                     ret = true;
                 }
                 else
